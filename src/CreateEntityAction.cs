@@ -850,8 +850,7 @@ namespace Dynamics365Extension
                 }
 
                 // A duplicate is recognised only by the word "duplicate" in the fault message. Any
-                // other fault is swallowed here, so creation goes on with entityId still
-                // Guid.Empty.
+                // other fault is thrown on to RunAsync.
                 if (ex.Message.ToLower().Contains("duplicate"))
                 {
                     if (settings.DebugMode)
@@ -865,6 +864,10 @@ namespace Dynamics365Extension
                     {
                         throw;
                     }
+                }
+                else
+                {
+                    throw;
                 }
             }
 
