@@ -495,13 +495,14 @@ namespace DynamicsStandIn
 
         /// <summary>
         /// Compares a stored value with a condition's value across their types; null when either
-        /// is missing or the two cannot be compared.
+        /// is missing or the two cannot be compared. An empty text is stored as no value, so the
+        /// two are equal.
         /// </summary>
         private static int? Compare(object stored, object operand)
         {
             if (stored == null || operand == null)
             {
-                return null;
+                return stored == null && operand as string == "" ? 0 : (int?)null;
             }
             switch (stored)
             {
