@@ -35,7 +35,7 @@ public static class Program
             await Run(args[0]);
             return 0;
         }
-        catch (ApplicationException ex)
+        catch (InvalidDataException ex)
         {
             Console.Error.WriteLine("session file: " + ex.Message);
             return 1;
@@ -61,7 +61,7 @@ public static class Program
         {
             if (!settings.TryGetValue(setting.Name, out var globalSetting))
             {
-                throw new ApplicationException("no connector lists the setting '" + setting.Name + "'.");
+                throw new InvalidDataException("no connector lists the setting '" + setting.Name + "'.");
             }
             GlobalSettingStore.SetValue(businessUnit, globalSetting.Id, setting.Value.GetString());
         }
@@ -118,7 +118,7 @@ public static class Program
                 var inputs = new List<ActionInput>();
                 foreach (var input in Items(step, "inputs"))
                 {
-                    var availableInput = available.FirstOrDefault(a => a.Name == input.Name) ?? throw new ApplicationException("'" + Text(step, "action") + "' has no input '" + input.Name + "'.");
+                    var availableInput = available.FirstOrDefault(a => a.Name == input.Name) ?? throw new InvalidDataException("'" + Text(step, "action") + "' has no input '" + input.Name + "'.");
                     inputs.Add(new ActionInput { ElementTypeId = availableInput.Id, OutputValue = Substitute(input.Value.GetString()) });
                 }
                 var properties = new ActionProperties
@@ -146,7 +146,7 @@ public static class Program
                 {
                     CallDatasource(provider, step);
                 }
-                catch (Exception ex) when (!(ex is ApplicationException))
+                catch (Exception ex) when (!(ex is InvalidDataException))
                 {
                     Console.WriteLine("   error: " + ex.Message);
                 }
@@ -162,7 +162,7 @@ public static class Program
             }
             else
             {
-                throw new ApplicationException("a step needs 'action', 'datasource' or 'describe'.");
+                throw new InvalidDataException("a step needs 'action', 'datasource' or 'describe'.");
             }
         }
     }
@@ -173,7 +173,7 @@ public static class Program
         var username = Text(step, "username");
         var password = Text(step, "password");
         var query = Text(step, "query");
-        var objectType = Text(step, "objectType") == null ? Guid.Empty : provider.ObjectTypes().FirstOrDefault(o => o.Name == Text(step, "objectType"))?.Id ?? throw new ApplicationException("no object type '" + Text(step, "objectType") + "'.");
+        var objectType = Text(step, "objectType") == null ? Guid.Empty : provider.ObjectTypes().FirstOrDefault(o => o.Name == Text(step, "objectType"))?.Id ?? throw new InvalidDataException("no object type '" + Text(step, "objectType") + "'.");
         var criteria = step.TryGetProperty("criteria", out var filter) ? Filter(filter) : null;
         switch (Text(step, "datasource"))
         {
@@ -201,7 +201,7 @@ public static class Program
                 Print(table);
                 break;
             default:
-                throw new ApplicationException("no data source call '" + Text(step, "datasource") + "'.");
+                throw new InvalidDataException("no data source call '" + Text(step, "datasource") + "'.");
         }
     }
 
@@ -236,7 +236,7 @@ public static class Program
 
     private static ActionConnector Connector(List<ActionConnector> connectors, string name)
     {
-        return connectors.FirstOrDefault(c => c.ExtensionIdentity.Name == name) ?? throw new ApplicationException("no action '" + name + "'.");
+        return connectors.FirstOrDefault(c => c.ExtensionIdentity.Name == name) ?? throw new InvalidDataException("no action '" + name + "'.");
     }
 
     /// <summary>
@@ -244,7 +244,7 @@ public static class Program
     /// </summary>
     private static string Substitute(string value)
     {
-        return value == null ? null : Regex.Replace(value, @"\{\{(.+?)\}\}", m => _outputs.TryGetValue(m.Groups[1].Value, out var output) ? output : throw new ApplicationException("no earlier output '" + m.Groups[1].Value + "'."));
+        return value == null ? null : Regex.Replace(value, @"\{\{(.+?)\}\}", m => _outputs.TryGetValue(m.Groups[1].Value, out var output) ? output : throw new InvalidDataException("no earlier output '" + m.Groups[1].Value + "'."));
     }
 
     private static string Text(JsonElement element, string name)

@@ -17,7 +17,7 @@ using Microsoft.Xrm.Sdk.Query;
 
 namespace DynamicsStandIn
 {
-    public class Organization
+    internal class Organization
     {
         private static readonly object _loadLock = new object();
         private static Dictionary<string, Organization> _organizations;
@@ -220,7 +220,7 @@ namespace DynamicsStandIn
             return response;
         }
 
-        public static FaultException<OrganizationServiceFault> Fault(string message)
+        private static FaultException<OrganizationServiceFault> Fault(string message)
         {
             return new FaultException<OrganizationServiceFault>(new OrganizationServiceFault { Message = message }, new FaultReason(message));
         }
