@@ -95,6 +95,7 @@ public static class Program
         foreach (var document in List(session, "documents"))
         {
             var template = Text(document, "template");
+            var question = Text(document, "question");
             if (template != null)
             {
                 wizard.Documents.Add(new DocumentTemplate { DocumentTemplateModel = new DocumentTemplateModel { DocumentGuid = Guid.Parse(template) } });
@@ -105,7 +106,7 @@ public static class Program
                 Extension = Text(document, "extension"),
                 Content = File.ReadAllBytes(Path.Combine(folder, Text(document, "file"))),
                 ProjectDocumentGuid = template != null ? Guid.Parse(template) : Guid.Empty,
-                DocumentId = Text(document, "question") != null ? Guid.Parse(Text(document, "question")) : Guid.NewGuid()
+                DocumentId = question != null ? Guid.Parse(question) : Guid.NewGuid()
             });
         }
 
@@ -131,7 +132,7 @@ public static class Program
                 var messageCount = wizard.Messages.Count;
                 var result = await connector.RunAsync(properties);
                 Console.WriteLine("== " + Text(step, "name") + " (action " + Text(step, "action") + "): " + result.Result);
-                foreach (var output in result.Outputs ?? new List<ActionOutput>())
+                foreach (var output in result.Outputs)
                 {
                     _outputs[Text(step, "name") + "/" + output.Name] = output.Value;
                     Console.WriteLine("   output " + output.Name + " = " + output.Value);

@@ -303,21 +303,27 @@ namespace DynamicsStandIn
         }
 
         /// <summary>
-        /// Checks and copies the given attributes onto the stored record; an empty string clears.
+        /// Checks all the given attributes, then copies them onto the stored record, so a fault
+        /// changes nothing; an empty string clears.
         /// </summary>
         private void Assign(Entity record, Entity given, Guid userId)
         {
             var def = Def(record.LogicalName);
-            foreach (var attribute in given.Attributes)
+            var values = given.Attributes.ToDictionary(a => Attr(def, a.Key).Name, a => a.Value as string == "" ? null : a.Value);
+            foreach (var value in values.Where(v => v.Value != null))
             {
-                var attributeDef = Attr(def, attribute.Key);
-                if (attribute.Value == null || attribute.Value as string == "")
+                Check(def, def.Attributes[value.Key], value.Value);
+            }
+            foreach (var value in values)
+            {
+                if (value.Value == null)
                 {
-                    record.Attributes.Remove(attribute.Key);
-                    continue;
+                    record.Attributes.Remove(value.Key);
                 }
-                Check(def, attributeDef, attribute.Value);
-                record[attribute.Key] = Copy(attribute.Value);
+                else
+                {
+                    record[value.Key] = Copy(value.Value);
+                }
             }
             if (userId != Guid.Empty && def.Attributes.ContainsKey("modifiedby"))
             {
@@ -544,9 +550,7 @@ namespace DynamicsStandIn
             {
                 throw Fault("SetState needs a State and a Status.");
             }
-            Check(def, Attr(def, "statecode"), state);
-            Check(def, Attr(def, "statuscode"), status);
-            if (def.Attributes["statuscode"].Options.First(o => o.Value == status.Value).State is int owner && owner != state.Value)
+            if (Attr(def, "statuscode").Options.FirstOrDefault(o => o.Value == status.Value)?.State is int owner && owner != state.Value)
             {
                 throw Fault(status.Value + " is not a valid status code for state code " + state.Value + " of '" + def.Name + "'.");
             }
