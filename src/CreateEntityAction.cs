@@ -704,7 +704,7 @@ namespace Dynamics365Extension
                 // 12.50 and the code after the space is ignored. A value that fails to parse
                 // becomes 0, and so does "(c)" with nothing after it. Unlike the metadata path, no
                 // currency is set here.
-                decimal.TryParse(value.Substring(3).Trim().Split(new[] { " " }, StringSplitOptions.RemoveEmptyEntries)[0], out var outDec);
+                decimal.TryParse(value.Substring(3).Trim().Split(new[] { " " }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(), out var outDec);
                 entity[key] = new Money(outDec);
 
                 return; //done

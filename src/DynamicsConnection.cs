@@ -83,9 +83,9 @@ namespace Dynamics365Extension
 
         public static CrmServiceClient GetCrmService(string connectionString, string username, string password)
         {
-            // The key joins the raw strings with the password's hash code, so the password text
-            // itself is not part of the key. A null password adds nothing to the key.
-            return _crmClientCache.GetOrAdd(connectionString + username + password?.GetHashCode(), key => GetCrmClient(connectionString, username, password));
+            // The key holds each input apart, the password itself among them, so only the same
+            // credentials share a client. A cached client that is not ready is replaced.
+            return _crmClientCache.AddOrUpdate((connectionString, username, password), key => GetCrmClient(connectionString, username, password), (key, client) => client.IsReady ? client : GetCrmClient(connectionString, username, password));
         }
         private static CrmServiceClient GetCrmClient(string connectionString, string username, string password)
         {
@@ -98,7 +98,7 @@ namespace Dynamics365Extension
         {
             // The impersonated user is part of the key, so each impersonated user gets its own
             // client with its own CallerId.
-            return _crmClientCache.GetOrAdd(connectionString + username + password?.GetHashCode() + impersonateUsername, key => GetCrmClient(connectionString, username, password, impersonateUsername));
+            return _crmClientCache.AddOrUpdate((connectionString, username, password, impersonateUsername), key => GetCrmClient(connectionString, username, password, impersonateUsername), (key, client) => client.IsReady ? client : GetCrmClient(connectionString, username, password, impersonateUsername));
         }
 
         private static CrmServiceClient GetCrmClient(string connectionString, string username, string password, string impersonateUsername)
@@ -117,17 +117,26 @@ namespace Dynamics365Extension
                 bool impersonateUserNotFound = false;
                 // Finds the CRM user whose domainname exactly equals the given name; if several
                 // match, the first returned is used.
-                EntityCollection userQuery = serviceProxy.RetrieveMultiple(new QueryExpression("systemuser")
+                EntityCollection userQuery;
+                try
                 {
-                    ColumnSet = new ColumnSet("systemuserid") { AllColumns = false },
-                    Distinct = true,
-                    Criteria = {
-                        Filters = {
-                            new FilterExpression {
-                            Conditions = {
-                                new ConditionExpression("domainname", ConditionOperator.Equal, impersonateUsername)
-                            }}}}
-                });
+                    userQuery = serviceProxy.RetrieveMultiple(new QueryExpression("systemuser")
+                    {
+                        ColumnSet = new ColumnSet("systemuserid") { AllColumns = false },
+                        Distinct = true,
+                        Criteria = {
+                            Filters = {
+                                new FilterExpression {
+                                Conditions = {
+                                    new ConditionExpression("domainname", ConditionOperator.Equal, impersonateUsername)
+                                }}}}
+                    });
+                }
+                catch
+                {
+                    serviceProxy.Dispose();
+                    throw;
+                }
 
                 if (userQuery != null && userQuery.Entities.Count > 0)
                 {
@@ -155,7 +164,7 @@ namespace Dynamics365Extension
         {
             // Keyed on the raw connection string plus business unit, so the same data source name
             // in different business units yields separate clients.
-            return _crmClientCache.GetOrAdd(connectionString + businessUnit.ToString(), key => GetCrmClient(connectionString, businessUnit));
+            return _crmClientCache.AddOrUpdate((connectionString, businessUnit), key => GetCrmClient(connectionString, businessUnit), (key, client) => client.IsReady ? client : GetCrmClient(connectionString, businessUnit));
         }
         private static CrmServiceClient GetCrmClient(string connectionString, Guid businessUnit)
         {
@@ -166,7 +175,7 @@ namespace Dynamics365Extension
 
         public static CrmServiceClient GetCrmService(string connectionString, string username, string password, Guid businessUnit)
         {
-            return _crmClientCache.GetOrAdd(connectionString + username + password?.GetHashCode() + businessUnit.ToString(), key => GetCrmClient(connectionString, username, password, businessUnit));
+            return _crmClientCache.AddOrUpdate((connectionString, username, password, businessUnit), key => GetCrmClient(connectionString, username, password, businessUnit), (key, client) => client.IsReady ? client : GetCrmClient(connectionString, username, password, businessUnit));
         }
         private static CrmServiceClient GetCrmClient(string connectionString, string username, string password, Guid businessUnit)
         {
@@ -177,7 +186,7 @@ namespace Dynamics365Extension
 
         public static CrmServiceClient GetCrmService(string connectionString, Guid businessUnit, string impersonateUsername)
         {
-            return _crmClientCache.GetOrAdd(connectionString + businessUnit.ToString() + impersonateUsername, key => GetCrmClient(connectionString, businessUnit, impersonateUsername));
+            return _crmClientCache.AddOrUpdate((connectionString, businessUnit, impersonateUsername), key => GetCrmClient(connectionString, businessUnit, impersonateUsername), (key, client) => client.IsReady ? client : GetCrmClient(connectionString, businessUnit, impersonateUsername));
         }
         private static CrmServiceClient GetCrmClient(string connectionString, Guid businessUnit, string impersonateUsername)
         {
@@ -196,17 +205,26 @@ namespace Dynamics365Extension
                 CrmServiceClient serviceProxy = GetCrmClient(connectionString, businessUnit);
 
                 bool impersonateUserNotFound = false;
-                EntityCollection userQuery = serviceProxy.RetrieveMultiple(new QueryExpression("systemuser")
+                EntityCollection userQuery;
+                try
                 {
-                    ColumnSet = new ColumnSet("systemuserid") { AllColumns = false },
-                    Distinct = true,
-                    Criteria = {
-                        Filters = {
-                            new FilterExpression {
-                            Conditions = {
-                                new ConditionExpression("domainname", ConditionOperator.Equal, impersonateUsername)
-                            }}}}
-                });
+                    userQuery = serviceProxy.RetrieveMultiple(new QueryExpression("systemuser")
+                    {
+                        ColumnSet = new ColumnSet("systemuserid") { AllColumns = false },
+                        Distinct = true,
+                        Criteria = {
+                            Filters = {
+                                new FilterExpression {
+                                Conditions = {
+                                    new ConditionExpression("domainname", ConditionOperator.Equal, impersonateUsername)
+                                }}}}
+                    });
+                }
+                catch
+                {
+                    serviceProxy.Dispose();
+                    throw;
+                }
 
                 if (userQuery != null && userQuery.Entities.Count > 0)
                 {
@@ -267,9 +285,9 @@ namespace Dynamics365Extension
         }
 
         /// <summary>
-        /// Clients are shared across threads and kept for the life of the process; nothing here
-        /// evicts them.
+        /// Clients are shared across threads and kept for the life of the process; only a client
+        /// that is not ready is replaced, on the next call with the same inputs.
         /// </summary>
-        private static ConcurrentDictionary<string, CrmServiceClient> _crmClientCache = new ConcurrentDictionary<string, CrmServiceClient>();
+        private static ConcurrentDictionary<object, CrmServiceClient> _crmClientCache = new ConcurrentDictionary<object, CrmServiceClient>();
     }
 }

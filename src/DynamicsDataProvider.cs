@@ -61,7 +61,7 @@ namespace Dynamics365Extension
                                 }
                             }
                         }
-                        else
+                        else if (!result.Columns.Contains(field.Trim()))
                         {
                             result.Columns.Add(field.Trim());
                         }
@@ -184,8 +184,7 @@ namespace Dynamics365Extension
                 }
             }
 
-            // Any failure while loading is logged and swallowed; the caller then gets the schema
-            // table with whatever rows were added before the error.
+            // Any failure while loading is logged and thrown on to the caller.
             try
             {
                 if (objectType == _optionSetType)
@@ -454,11 +453,11 @@ namespace Dynamics365Extension
                 diagTable.Add("CRM Connection String", MaskConnectionString(connectionString));
                 diagTable.Add("Entity", query);
                 diagTable.Add("ObjectType", objectType.ToString());
-                // Milliseconds is only the millisecond component of the span, so durations of a
-                // second or more are reported modulo 1000.
-                diagTable.Add("Duration", DateTime.UtcNow.Subtract(start).Milliseconds + "ms");
+                diagTable.Add("Duration", DateTime.UtcNow.Subtract(start).TotalMilliseconds + "ms");
 
                 LogEvent(BuildDiagTable("Error Diagnostics", diagTable), TraceEventType.Information);
+
+                throw new IntelledoxDatasourceException("Unable to retrieve Dynamics xRM data", ex);
             }
 
             return result;
@@ -503,7 +502,7 @@ namespace Dynamics365Extension
                             }
                         }
                     }
-                    else
+                    else if (!result.Columns.Contains(field.Trim()))
                     {
                         result.Columns.Add(field.Trim());
                     }
@@ -1013,7 +1012,7 @@ namespace Dynamics365Extension
                 //Check this or other APP Servers for cached metadata
                 if (_cache.Contains(itemKey))
                 {
-                    results = (List<string>) _cache[itemKey];
+                    results = new List<string>((List<string>) _cache[itemKey]);
                 }
                 else
                 {
@@ -1036,7 +1035,7 @@ namespace Dynamics365Extension
                     }
 
                     var dicItemPolicy = new CacheItemPolicy { SlidingExpiration = TimeSpan.FromSeconds(_schemaCacheSeconds) };
-                    _cache.Add(itemKey, results, dicItemPolicy);
+                    _cache.Add(itemKey, new List<string>(results), dicItemPolicy);
                 }
 
                 // A prefix filter matches case-insensitively; option sets return an empty list.

@@ -148,7 +148,7 @@ namespace Dynamics365Extension
                     else if (input.ElementTypeId == this._inputId_StatusCode) statusCode = input.OutputValue;
                     else if (input.ElementTypeId == this._inputId_EmailSubject) emailSubject = input.OutputValue;
                     else if (input.ElementTypeId == this._inputId_EmailBody) emailBody = input.OutputValue;
-                    else if (input.ElementTypeId == this._inputId_DirectionCode) Boolean.TryParse(input.OutputValue, out directionCode);
+                    else if (input.ElementTypeId == this._inputId_DirectionCode) directionCode = Boolean.TryParse(input.OutputValue, out var direction) ? direction : !"inward".Equals(input.OutputValue?.Trim(), StringComparison.OrdinalIgnoreCase);
                     else if (input.ElementTypeId == this._inputId_Attachments) Boolean.TryParse(input.OutputValue, out includeAttachments);
                     else if (input.ElementTypeId == this._inputId_EmailBCC)
                     {
@@ -163,6 +163,7 @@ namespace Dynamics365Extension
                                     //split on semicolon
                                     foreach (string lidpart in lid.Split(';'))
                                     {
+                                        if (String.IsNullOrWhiteSpace(lidpart)) continue;
                                         Guid gidout;
                                         Entity AE = new Entity("activityparty");
                                         //if the input is a guid if not email
@@ -198,6 +199,7 @@ namespace Dynamics365Extension
                                     //split on semicolon
                                     foreach (string lidpart in lid.Split(';'))
                                     {
+                                        if (String.IsNullOrWhiteSpace(lidpart)) continue;
                                         Guid gidout;
                                         Entity AE = new Entity("activityparty");
                                         //if the input is a guid if not email
@@ -229,6 +231,7 @@ namespace Dynamics365Extension
                                     //split on semicolon
                                     foreach (string lidpart in lid.Split(';'))
                                     {
+                                        if (String.IsNullOrWhiteSpace(lidpart)) continue;
                                         Guid gidout;
                                         Entity AE = new Entity("activityparty");
                                         //if the input is a guid if not email
@@ -257,6 +260,7 @@ namespace Dynamics365Extension
                                 //split on semicolon
                                 foreach (string lidpart in line.Split(';'))
                                 {
+                                    if (String.IsNullOrWhiteSpace(lidpart)) continue;
                                     Guid gidout;
                                     Entity AE = new Entity("activityparty");
                                     //if the input is a guid if not email
@@ -560,20 +564,19 @@ namespace Dynamics365Extension
 
             // Associate N:N
             EntityReferenceCollection associatedEntities = new EntityReferenceCollection();
-            // The parent type is lower-cased, but the child type is passed to Associate exactly as
-            // entered.
+            // Both types are lower-cased, as CRM logical names are.
             associatedEntities.Add(new EntityReference(parentEntityType.ToLower(), new Guid(parentEntityId)));
 
             var relationship = new Microsoft.Xrm.Sdk.Relationship(relationshipType);
             // When both records share one entity type, the relationship is self-referencing. In
             // that case CRM needs the role set to tell which side is the primary record, and here
-            // the parent is treated as Referenced. The comparison is case-sensitive, so "Account"
-            // and "account" are treated as different types.
-            if (parentEntityType == childEntityType)
+            // the parent is treated as Referenced. The comparison ignores case, so "Account" and
+            // "account" are the same type.
+            if (string.Equals(parentEntityType, childEntityType, StringComparison.OrdinalIgnoreCase))
             {
                 relationship.PrimaryEntityRole = Microsoft.Xrm.Sdk.EntityRole.Referenced;
             }
-            client.Associate(childEntityType, new Guid(childEntityId),
+            client.Associate(childEntityType.ToLower(), new Guid(childEntityId),
                 relationship, associatedEntities);
         }
     }

@@ -164,16 +164,18 @@ namespace Dynamics365Extension.Tests
                 ("Related to Entity Id", account.ToString()), ("Related to Entity Name", "account"),
                 ("Entity State Code [statecode property]", "0"), ("Entity Status Code [statuscode property]", "1"),
                 ("From - one id or email address per line", TestHost.Admin.ToString()),
-                ("To - one id or email address per line", TestHost.Nancy + "\nsales@example.com"),
+                ("To - one id or email address per line", TestHost.Nancy + "\nsales@example.com\n"),
                 ("CC - one id or email address per line", "a@example.com;b@example.com"),
-                ("Subject", "Hello"), ("Body", "Body text"), ("Include Attachments [true|false]", "true"));
+                ("Subject", "Hello"), ("Body", "Body text"), ("Include Attachments [true|false]", "true"), ("Direction of Email [inward|outward]", "outward"));
 
             Assert.Equal(ActionResultType.FinishedSuccessfully, result.Result);
             var id = Guid.Parse(TestHost.Output(result, "Entity Id"));
             var email = TestHost.Crm.Retrieve("email", id, new ColumnSet(true));
             Assert.Equal(account, email.GetAttributeValue<EntityReference>("regardingobjectid").Id);
             Assert.Equal("Hello", email["subject"]);
+            Assert.True((bool)email["directioncode"]);
             var to = email.GetAttributeValue<EntityCollection>("to").Entities;
+            Assert.Equal(2, to.Count);
             Assert.Equal(TestHost.Nancy, to[0].GetAttributeValue<EntityReference>("partyid").Id);
             Assert.Equal("sales@example.com", to[1]["addressused"]);
             Assert.Equal(2, email.GetAttributeValue<EntityCollection>("cc").Entities.Count);

@@ -43,6 +43,9 @@ namespace Dynamics365Extension.Tests
             var query = "account [name|label:{name} ({numberofemployees})]";
             Assert.Equal(new[] { "name", "label", "numberofemployees" }, Columns(_provider.GetSchema(TestHost.ConnectionString, query, Type("Entity"), null, null, null, false)));
             Assert.Equal(new[] { "name", "numberofemployees", "(ImpersonateUser)" }, Columns(_provider.GetAvailableKeyFields(TestHost.ConnectionString, query, Type("Entity"), null, null, null, false)));
+            var repeated = "account [label:{name}|name]";
+            Assert.Equal(new[] { "label", "name" }, Columns(_provider.GetSchema(TestHost.ConnectionString, repeated, Type("Entity"), null, null, null, false)));
+            Assert.Equal(new[] { "name", "(ImpersonateUser)" }, Columns(_provider.GetAvailableKeyFields(TestHost.ConnectionString, repeated, Type("Entity"), null, null, null, false)));
             var schema = _provider.GetSchema(TestHost.ConnectionString, "account", Type("Entity"), null, null, null, false);
             Assert.Equal(typeof(int), schema.Columns["numberofemployees"].DataType);
             Assert.Equal(typeof(DateTime), schema.Columns["lastusedincampaign"].DataType);
@@ -50,6 +53,7 @@ namespace Dynamics365Extension.Tests
             Assert.True(_provider.TestConnection(TestHost.ConnectionString, "admin@contoso.example", "secret", false));
             var refused = Assert.Throws<IntelledoxDatasourceException>(() => _provider.TestConnection("Url=https://nowhere.example/", null, null, false));
             Assert.Equal("No organization answers at 'https://nowhere.example/'.", refused.Message);
+            Assert.NotSame(DynamicsConnection.GetCrmService("Url=https://nowhere.example/", null, null), DynamicsConnection.GetCrmService("Url=https://nowhere.example/", null, null));
         }
 
         [Fact]

@@ -34,6 +34,7 @@ namespace Dynamics365Extension.Tests
                 ["True"] = true,
                 ["(date)2026-01-02"] = new DateTime(2026, 1, 2),
                 ["(c)12.50 USD"] = new Money(12.50m),
+                ["(c)"] = new Money(0m),
                 ["(d)1.5"] = 1.5d,
                 ["2026-03-04"] = new DateTime(2026, 3, 4),
                 [id + ":contact"] = new EntityReference("contact", id),
