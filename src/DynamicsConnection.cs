@@ -84,8 +84,8 @@ namespace Dynamics365Extension
         public static CrmServiceClient GetCrmService(string connectionString, string username, string password)
         {
             // The key holds each input apart, the password itself among them, so only the same
-            // credentials share a client. A cached client that is not ready is replaced.
-            return _crmClientCache.AddOrUpdate((connectionString, username, password), key => GetCrmClient(connectionString, username, password), (key, client) => client.IsReady ? client : GetCrmClient(connectionString, username, password));
+            // credentials share a client.
+            return GetCachedClient((connectionString, username, password), () => GetCrmClient(connectionString, username, password));
         }
         private static CrmServiceClient GetCrmClient(string connectionString, string username, string password)
         {
@@ -98,7 +98,7 @@ namespace Dynamics365Extension
         {
             // The impersonated user is part of the key, so each impersonated user gets its own
             // client with its own CallerId.
-            return _crmClientCache.AddOrUpdate((connectionString, username, password, impersonateUsername), key => GetCrmClient(connectionString, username, password, impersonateUsername), (key, client) => client.IsReady ? client : GetCrmClient(connectionString, username, password, impersonateUsername));
+            return GetCachedClient((connectionString, username, password, impersonateUsername), () => GetCrmClient(connectionString, username, password, impersonateUsername));
         }
 
         private static CrmServiceClient GetCrmClient(string connectionString, string username, string password, string impersonateUsername)
@@ -164,7 +164,7 @@ namespace Dynamics365Extension
         {
             // Keyed on the raw connection string plus business unit, so the same data source name
             // in different business units yields separate clients.
-            return _crmClientCache.AddOrUpdate((connectionString, businessUnit), key => GetCrmClient(connectionString, businessUnit), (key, client) => client.IsReady ? client : GetCrmClient(connectionString, businessUnit));
+            return GetCachedClient((connectionString, businessUnit), () => GetCrmClient(connectionString, businessUnit));
         }
         private static CrmServiceClient GetCrmClient(string connectionString, Guid businessUnit)
         {
@@ -175,7 +175,7 @@ namespace Dynamics365Extension
 
         public static CrmServiceClient GetCrmService(string connectionString, string username, string password, Guid businessUnit)
         {
-            return _crmClientCache.AddOrUpdate((connectionString, username, password, businessUnit), key => GetCrmClient(connectionString, username, password, businessUnit), (key, client) => client.IsReady ? client : GetCrmClient(connectionString, username, password, businessUnit));
+            return GetCachedClient((connectionString, username, password, businessUnit), () => GetCrmClient(connectionString, username, password, businessUnit));
         }
         private static CrmServiceClient GetCrmClient(string connectionString, string username, string password, Guid businessUnit)
         {
@@ -186,7 +186,7 @@ namespace Dynamics365Extension
 
         public static CrmServiceClient GetCrmService(string connectionString, Guid businessUnit, string impersonateUsername)
         {
-            return _crmClientCache.AddOrUpdate((connectionString, businessUnit, impersonateUsername), key => GetCrmClient(connectionString, businessUnit, impersonateUsername), (key, client) => client.IsReady ? client : GetCrmClient(connectionString, businessUnit, impersonateUsername));
+            return GetCachedClient((connectionString, businessUnit, impersonateUsername), () => GetCrmClient(connectionString, businessUnit, impersonateUsername));
         }
         private static CrmServiceClient GetCrmClient(string connectionString, Guid businessUnit, string impersonateUsername)
         {
@@ -285,8 +285,17 @@ namespace Dynamics365Extension
         }
 
         /// <summary>
-        /// Clients are shared across threads and kept for the life of the process; only a client
-        /// that is not ready is replaced, on the next call with the same inputs.
+        /// A cached client that is not ready is replaced by a new one, so a failed connection is
+        /// retried on the next call with the same inputs.
+        /// </summary>
+        private static CrmServiceClient GetCachedClient(object key, Func<CrmServiceClient> getCrmClient)
+        {
+            return _crmClientCache.AddOrUpdate(key, newKey => getCrmClient(), (cachedKey, client) => client.IsReady ? client : getCrmClient());
+        }
+
+        /// <summary>
+        /// Clients are shared across threads and kept for the life of the process; only
+        /// GetCachedClient replaces one, and only one that is not ready.
         /// </summary>
         private static ConcurrentDictionary<object, CrmServiceClient> _crmClientCache = new ConcurrentDictionary<object, CrmServiceClient>();
     }
