@@ -586,7 +586,7 @@ namespace Dynamics365Extension
                                     String customerId = attributeValue.Split(new char[] { ':' })[0].Trim();
                                     if (attributeValue.Split(new char[] { ':' })[1].Trim().ToLower().Equals("contact", StringComparison.OrdinalIgnoreCase))
                                     {
-                                        attributeType2 = ("contact");
+                                        attributeType2 = "contact";
                                     }
                                     Guid.TryParse(customerId, out value);
                                 }

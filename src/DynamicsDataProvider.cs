@@ -690,7 +690,7 @@ namespace Dynamics365Extension
                         //Add if metatdata row required, or no filter is set (request entire table)
                         if ((dynFields.Count == 0) || dynFields.Contains(attrMetadata.LogicalName, StringComparer.OrdinalIgnoreCase))
                         {
-                            flds.Add(attrMetadata.LogicalName, (AttributeTypeCode) (attrMetadata.AttributeType.Value));
+                            flds.Add(attrMetadata.LogicalName, attrMetadata.AttributeType.Value);
                         }
                     }
                 }

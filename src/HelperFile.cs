@@ -179,7 +179,7 @@ namespace Dynamics365Extension
                                         // marks a BCC recipient. The To, CC and sender blocks use
                                         // 2, 3 and 1, so each party is tagged with the role of the
                                         // collection it joins.
-                                        AE["participationtypemask"] = new OptionSetValue((int)4);
+                                        AE["participationtypemask"] = new OptionSetValue(4);
                                         activityPartyCollectionRecipientBCC.Entities.Add(AE);
                                     }
                                 }
@@ -211,7 +211,7 @@ namespace Dynamics365Extension
                                         {
                                             AE["addressused"] = lidpart.Trim();
                                         }
-                                        AE["participationtypemask"] = new OptionSetValue((int)3);
+                                        AE["participationtypemask"] = new OptionSetValue(3);
                                         activityPartyCollectionRecipientCC.Entities.Add(AE);
                                     }
                                 }
@@ -243,7 +243,7 @@ namespace Dynamics365Extension
                                         {
                                             AE["addressused"] = lidpart.Trim();
                                         }
-                                        AE["participationtypemask"] = new OptionSetValue((int)2);
+                                        AE["participationtypemask"] = new OptionSetValue(2);
                                         activityPartyCollectionRecipientTo.Entities.Add(AE);
                                     }
                                 }
@@ -275,7 +275,7 @@ namespace Dynamics365Extension
                                     {
                                         AE["addressused"] = lidpart.Trim();
                                     }
-                                    AE["participationtypemask"] = new OptionSetValue((int)1);
+                                    AE["participationtypemask"] = new OptionSetValue(1);
                                     activityPartyCollectionSender.Entities.Add(AE);
                                 }
                             }

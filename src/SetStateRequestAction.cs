@@ -70,7 +70,7 @@ namespace Dynamics365Extension
                 // The default connection string from global settings is read first so a "CRM
                 // Connection String" input, when present, replaces it.
                 var crmConnString = properties.GetGlobalSettingsValue(properties.Context.BusinessUnitGuid, ExtensionSettings.globalSettingId_DefaultConnectionString, string.Empty);
-                bool debugMode = properties.GetGlobalSettingsValue(properties.Context.BusinessUnitGuid, ExtensionSettings.globalSettingId_DebugMode, (bool)false);
+                bool debugMode = properties.GetGlobalSettingsValue(properties.Context.BusinessUnitGuid, ExtensionSettings.globalSettingId_DebugMode, false);
                 if (debugMode) CreateEntityAction.AddInfoMessage("Begin Set State Request Action", properties);
 
                 string entityId = "", entityName = "", entityStatecode = "", entityStatuscode = "";
@@ -150,7 +150,7 @@ namespace Dynamics365Extension
             };
             // Execute throws on a rejected request, so reaching the return means the service
             // accepted the state change.
-            var response = (SetStateResponse)crmService.Execute(request);
+            crmService.Execute(request);
 
             return true;
         }

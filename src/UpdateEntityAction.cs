@@ -259,7 +259,7 @@ namespace Dynamics365Extension
                         {
                             Target = annotation,
                         };
-                        ((OrganizationRequestCollection)orgRequestCollection).Add(requestWithResults);
+                        orgRequestCollection.Add(requestWithResults);
                     }
                 }
                 // This ordering and filter are the same as in UpdateCrmEntity. In transaction
@@ -281,7 +281,7 @@ namespace Dynamics365Extension
                         {
                             Target = annotation,
                         };
-                        ((OrganizationRequestCollection)orgRequestCollection).Add(requestWithResults);
+                        orgRequestCollection.Add(requestWithResults);
                     }
                 }
             }
@@ -309,7 +309,7 @@ namespace Dynamics365Extension
 
             // Retrieve fails when no record with this id exists. The exception reaches RunAsync's
             // catch, so the result stays Unknown.
-            Entity updateEntity = (Entity)crmService.Retrieve(settings.EntityName.ToLower(), settings.EntityId, cols);
+            Entity updateEntity = crmService.Retrieve(settings.EntityName.ToLower(), settings.EntityId, cols);
 
             // If there are no mapped attributes, the Update call is skipped and only the
             // attachments, if any, are written.
