@@ -37,7 +37,7 @@ namespace Dynamics365Extension
         private string _inputName_SuppressDuplicateDetection = "Suppress duplicate detection [true|false]";
 
         private Guid _inputId_EntityProperties = new Guid("8f06fe8d-57f3-46f9-9a07-a9120cb8b56a");
-        private string _inputName_EntityProperites = "Entity properties [1 per line]";
+        private string _inputName_EntityProperties = "Entity properties [1 per line]";
 
         private Guid _inputId_AnnotationProperties = new Guid("19B50043-580D-4DD6-9C9E-7E7630F01F6A");
         private string _inputName_AnnotationProperties = "Annotation properties [1 per line]";
@@ -102,7 +102,7 @@ namespace Dynamics365Extension
                 },
                 new AvailableInput
                 {
-                    Id = _inputId_EntityProperties, Name = _inputName_EntityProperites
+                    Id = _inputId_EntityProperties, Name = _inputName_EntityProperties
                 },
                 new AvailableInput
                 {
@@ -403,16 +403,16 @@ namespace Dynamics365Extension
                     if (row["attachmentname"].ToString() == Filename)
                     {
                         //Use it
-                        Dictionary<string, string> _loopAttributes = new Dictionary<string, string>();
+                        Dictionary<string, string> rowAttributes = new Dictionary<string, string>();
                         foreach (DataColumn col in attachmentTable.Columns)
                         {
                             if (col.ColumnName != "attachmentname")
                             {
-                                _loopAttributes.Add(col.ColumnName, row[col.ColumnName].ToString());
+                                rowAttributes.Add(col.ColumnName, row[col.ColumnName].ToString());
                             }
                         }
 
-                        CreateEntityAction.AddAttributes(_loopAttributes, properties, debugMode, serviceProxy, attachment);
+                        CreateEntityAction.AddAttributes(rowAttributes, properties, debugMode, serviceProxy, attachment);
 
                         //Upload attachment
                         attachment.Id = serviceProxy.Create(attachment);
@@ -579,14 +579,14 @@ namespace Dynamics365Extension
                             case AttributeTypeCode.Customer:
                                 // The format is "guid" or "guid:contact". Any text after ':' other
                                 // than "contact" falls back to account.
-                                string attributeType2 = "account";
+                                string customerType = "account";
                                 if (attributeValue.Contains(":"))
                                 {
                                     // account or contact
                                     String customerId = attributeValue.Split(new char[] { ':' })[0].Trim();
                                     if (attributeValue.Split(new char[] { ':' })[1].Trim().ToLower().Equals("contact", StringComparison.OrdinalIgnoreCase))
                                     {
-                                        attributeType2 = "contact";
+                                        customerType = "contact";
                                     }
                                     Guid.TryParse(customerId, out value);
                                 }
@@ -594,7 +594,7 @@ namespace Dynamics365Extension
                                 {
                                     Guid.TryParse(attributeValue, out value);
                                 }
-                                entity[key] = new EntityReference(attributeType2, value);
+                                entity[key] = new EntityReference(customerType, value);
                                 break;
                             // The format is "guid:entity". Without a type the reference uses the
                             // logical name of the entity being built, not the lookup's target.
@@ -602,9 +602,9 @@ namespace Dynamics365Extension
                                 if (attributeValue.Contains(":"))
                                 {
                                     //Guid:Type
-                                    String customerId = attributeValue.Split(new char[] { ':' })[0].Trim();
+                                    String lookupId = attributeValue.Split(new char[] { ':' })[0].Trim();
                                     string entityTypeName = attributeValue.Split(new char[] { ':' })[1].Trim().ToLower();
-                                    Guid.TryParse(customerId, out value);
+                                    Guid.TryParse(lookupId, out value);
                                     entity[key] = new EntityReference(entityTypeName, value);
                                 }
                                 else
@@ -1219,16 +1219,16 @@ namespace Dynamics365Extension
                     if (row["attachmentname"].ToString() == Filename)
                     {
                         //Use it
-                        Dictionary<string, string> _loopAttributes = new Dictionary<string, string>();
+                        Dictionary<string, string> rowAttributes = new Dictionary<string, string>();
                         foreach (DataColumn col in attachmentTable.Columns)
                         {
                             if (col.ColumnName != "attachmentname")
                             {
-                                _loopAttributes.Add(col.ColumnName, row[col.ColumnName].ToString());
+                                rowAttributes.Add(col.ColumnName, row[col.ColumnName].ToString());
                             }
                         }
 
-                        CreateEntityAction.AddAttributes(_loopAttributes, properties, debugMode, attachment);
+                        CreateEntityAction.AddAttributes(rowAttributes, properties, debugMode, attachment);
                     }
                 }
             }

@@ -54,10 +54,10 @@ namespace Dynamics365Extension
                             var matches = regex.Matches(columnValue);
                             foreach (var item in matches)
                             {
-                                var field1 = ((Match) item).Value.TrimStart(new char[] {'{'}).TrimEnd(new char[] {'}'});
-                                if (!result.Columns.Contains(field1))
+                                var fieldName = ((Match) item).Value.TrimStart(new char[] {'{'}).TrimEnd(new char[] {'}'});
+                                if (!result.Columns.Contains(fieldName))
                                 {
-                                    result.Columns.Add(field1);
+                                    result.Columns.Add(fieldName);
                                 }
                             }
                         }
@@ -207,12 +207,12 @@ namespace Dynamics365Extension
 
                         if (resp != null && resp.Results != null)
                         {
-                            foreach (var result1 in resp.Results)
+                            foreach (var attributeResult in resp.Results)
                             {
                                 // Attribute metadata retrieved here must be an enum type such as a
                                 // picklist; any other attribute type makes this cast throw into
                                 // the catch below.
-                                var attribMetadata = (EnumAttributeMetadata) result1.Value;
+                                var attribMetadata = (EnumAttributeMetadata) attributeResult.Value;
 
                                 foreach (var optionMetadata in attribMetadata.OptionSet.Options)
                                 {
@@ -423,16 +423,16 @@ namespace Dynamics365Extension
 
                             var regex = new Regex(@"\{(.*?)\}");
                             var matches = regex.Matches(metaVal);
-                            foreach (var item1 in matches)
+                            foreach (var match in matches)
                             {
-                                string metaItem = ((Match)item1).Value;
+                                string metaItem = ((Match)match).Value;
                                 // Placeholders are filled from the row already populated above, so
                                 // a template can only use fields that were copied in; a name with
                                 // no matching column throws and the whole load falls into the
                                 // catch below. Example: "{firstname} {lastname}" with Ann and Lee
                                 // becomes "Ann Lee".
-                                var field1 = row[metaItem.TrimStart(new char[] { '{' }).TrimEnd(new char[] { '}' })].ToString() ?? string.Empty;
-                                metaVal = metaVal.Replace(metaItem, field1);
+                                var fieldValue = row[metaItem.TrimStart(new char[] { '{' }).TrimEnd(new char[] { '}' })].ToString() ?? string.Empty;
+                                metaVal = metaVal.Replace(metaItem, fieldValue);
                             }
 
                             row[meta.Key] = metaVal;
@@ -495,10 +495,10 @@ namespace Dynamics365Extension
                         var matches = regex.Matches(columnValue);
                         foreach (var item in matches)
                         {
-                            var field1 = ((Match)item).Value.TrimStart(new char[] { '{' }).TrimEnd(new char[] { '}' });
-                            if (!result.Columns.Contains(field1))
+                            var fieldName = ((Match)item).Value.TrimStart(new char[] { '{' }).TrimEnd(new char[] { '}' });
+                            if (!result.Columns.Contains(fieldName))
                             {
-                                result.Columns.Add(field1);
+                                result.Columns.Add(fieldName);
                             }
                         }
                     }
@@ -525,12 +525,12 @@ namespace Dynamics365Extension
             {
                 var table = new DataTable();
 
-                var dcDescription = table.Columns.Add("Key", typeof(string));
-                dcDescription.MaxLength = 255;
+                var dcKey = table.Columns.Add("Key", typeof(string));
+                dcKey.MaxLength = 255;
                 table.Columns.Add("Value", typeof(int));
 
-                var dcComment = table.Columns.Add("Description", typeof(string));
-                dcComment.MaxLength = 1000;
+                var dcDescription = table.Columns.Add("Description", typeof(string));
+                dcDescription.MaxLength = 1000;
 
                 return table;
             }

@@ -164,23 +164,23 @@ namespace Dynamics365Extension
                                     foreach (string lidpart in lid.Split(';'))
                                     {
                                         if (String.IsNullOrWhiteSpace(lidpart)) continue;
-                                        Guid gidout;
-                                        Entity AE = new Entity("activityparty");
+                                        Guid partyId;
+                                        Entity activityParty = new Entity("activityparty");
                                         //if the input is a guid if not email
-                                        if (Guid.TryParse(lidpart.Trim(), out gidout))
+                                        if (Guid.TryParse(lidpart.Trim(), out partyId))
                                         {
-                                            AE["partyid"] = new EntityReference("contact", gidout);
+                                            activityParty["partyid"] = new EntityReference("contact", partyId);
                                         }
                                         else
                                         {
-                                            AE["addressused"] = lidpart.Trim();
+                                            activityParty["addressused"] = lidpart.Trim();
                                         }
                                         // In the CRM activityparty entity, participationtypemask 4
                                         // marks a BCC recipient. The To, CC and sender blocks use
                                         // 2, 3 and 1, so each party is tagged with the role of the
                                         // collection it joins.
-                                        AE["participationtypemask"] = new OptionSetValue(4);
-                                        activityPartyCollectionRecipientBCC.Entities.Add(AE);
+                                        activityParty["participationtypemask"] = new OptionSetValue(4);
+                                        activityPartyCollectionRecipientBCC.Entities.Add(activityParty);
                                     }
                                 }
                             }
@@ -200,19 +200,19 @@ namespace Dynamics365Extension
                                     foreach (string lidpart in lid.Split(';'))
                                     {
                                         if (String.IsNullOrWhiteSpace(lidpart)) continue;
-                                        Guid gidout;
-                                        Entity AE = new Entity("activityparty");
+                                        Guid partyId;
+                                        Entity activityParty = new Entity("activityparty");
                                         //if the input is a guid if not email
-                                        if (Guid.TryParse(lidpart.Trim(), out gidout))
+                                        if (Guid.TryParse(lidpart.Trim(), out partyId))
                                         {
-                                            AE["partyid"] = new EntityReference("contact", gidout);
+                                            activityParty["partyid"] = new EntityReference("contact", partyId);
                                         }
                                         else
                                         {
-                                            AE["addressused"] = lidpart.Trim();
+                                            activityParty["addressused"] = lidpart.Trim();
                                         }
-                                        AE["participationtypemask"] = new OptionSetValue(3);
-                                        activityPartyCollectionRecipientCC.Entities.Add(AE);
+                                        activityParty["participationtypemask"] = new OptionSetValue(3);
+                                        activityPartyCollectionRecipientCC.Entities.Add(activityParty);
                                     }
                                 }
                             }
@@ -232,19 +232,19 @@ namespace Dynamics365Extension
                                     foreach (string lidpart in lid.Split(';'))
                                     {
                                         if (String.IsNullOrWhiteSpace(lidpart)) continue;
-                                        Guid gidout;
-                                        Entity AE = new Entity("activityparty");
+                                        Guid partyId;
+                                        Entity activityParty = new Entity("activityparty");
                                         //if the input is a guid if not email
-                                        if (Guid.TryParse(lidpart.Trim(), out gidout))
+                                        if (Guid.TryParse(lidpart.Trim(), out partyId))
                                         {
-                                            AE["partyid"] = new EntityReference("contact", gidout);
+                                            activityParty["partyid"] = new EntityReference("contact", partyId);
                                         }
                                         else
                                         {
-                                            AE["addressused"] = lidpart.Trim();
+                                            activityParty["addressused"] = lidpart.Trim();
                                         }
-                                        AE["participationtypemask"] = new OptionSetValue(2);
-                                        activityPartyCollectionRecipientTo.Entities.Add(AE);
+                                        activityParty["participationtypemask"] = new OptionSetValue(2);
+                                        activityPartyCollectionRecipientTo.Entities.Add(activityParty);
                                     }
                                 }
                             }
@@ -261,22 +261,22 @@ namespace Dynamics365Extension
                                 foreach (string lidpart in line.Split(';'))
                                 {
                                     if (String.IsNullOrWhiteSpace(lidpart)) continue;
-                                    Guid gidout;
-                                    Entity AE = new Entity("activityparty");
+                                    Guid partyId;
+                                    Entity activityParty = new Entity("activityparty");
                                     //if the input is a guid if not email
-                                    if (Guid.TryParse(lidpart.Trim(), out gidout))
+                                    if (Guid.TryParse(lidpart.Trim(), out partyId))
                                     {
                                         // Sender GUIDs are taken as systemuser ids, while
                                         // recipient GUIDs are taken as contact ids. A GUID must
                                         // belong to the matching entity type to resolve.
-                                        AE["partyid"] = new EntityReference("systemuser", gidout);
+                                        activityParty["partyid"] = new EntityReference("systemuser", partyId);
                                     }
                                     else
                                     {
-                                        AE["addressused"] = lidpart.Trim();
+                                        activityParty["addressused"] = lidpart.Trim();
                                     }
-                                    AE["participationtypemask"] = new OptionSetValue(1);
-                                    activityPartyCollectionSender.Entities.Add(AE);
+                                    activityParty["participationtypemask"] = new OptionSetValue(1);
+                                    activityPartyCollectionSender.Entities.Add(activityParty);
                                 }
                             }
                         }

@@ -34,7 +34,7 @@ namespace Dynamics365Extension
         Guid _inputId_AttachmentRelationshipName = new Guid("25130892-eca6-45ef-8a2e-be5c4469969e");
         string _inputName_AttachmentRelationshipName = "Attachment Relationship Name";
         Guid _inputId_EntityProperties = new Guid("1809c5b2-e615-4c00-b26e-c4fc4a9719a8");
-        string _inputName_EntityProperites = "Entity properties [1 per line]";
+        string _inputName_EntityProperties = "Entity properties [1 per line]";
         Guid _inputId_AnnotationProperties = new Guid("96306BFC-17FE-4CC8-BE9A-CFC1CADE30E5");
         string _inputName_AnnotationProperties = "Annotation properties [1 per line]";
         Guid _inputId_CrmConnectionString = new Guid("FD26BDF2-B2C5-4D7C-AE11-EECA19730D21");
@@ -58,7 +58,7 @@ namespace Dynamics365Extension
                 new AvailableInput() { Id = _inputId_AttachmentRelationshipName, Name = _inputName_AttachmentRelationshipName },
                 new AvailableInput() { Id = _inputId_CrmConnectionString, Name = _inputName_CrmConnectionString },
                 new AvailableInput() { Id = _inputId_EntityName, Name = _inputName_EntityName },
-                new AvailableInput() { Id = _inputId_EntityProperties, Name = _inputName_EntityProperites },
+                new AvailableInput() { Id = _inputId_EntityProperties, Name = _inputName_EntityProperties },
                 new AvailableInput() { Id = _inputId_ImpersonateUsername, Name = _inputName_ImpersonateUsername },
                 new AvailableInput() { Id = _inputId_TransactionMode, Name = _inputName_TransactionMode },
             };
@@ -226,9 +226,9 @@ namespace Dynamics365Extension
             entity.Id = settings.EntityId;
             CreateEntityAction.AddAttributes(settings.EntityAttributes, properties, settings.DebugMode, entity);
 
-            UpdateRequest createRequest = new UpdateRequest();
-            createRequest.Target = entity;
-            orgRequestCollection.Add(createRequest);
+            UpdateRequest updateRequest = new UpdateRequest();
+            updateRequest.Target = entity;
+            orgRequestCollection.Add(updateRequest);
 
             if (settings.DebugMode)
             {
@@ -255,11 +255,11 @@ namespace Dynamics365Extension
                     {
                         docStream.CopyTo(ms);
                         Entity annotation = CreateEntityAction.CreateAttachmentEntity(doc.DisplayName, doc.DisplayName + doc.Extension, settings.AttachmentAttributes, Convert.ToBase64String(ms.ToArray()), settings.EntityName, settings.EntityId, properties, settings.DebugMode);
-                        var requestWithResults = new CreateRequest
+                        var createAttachmentRequest = new CreateRequest
                         {
                             Target = annotation,
                         };
-                        orgRequestCollection.Add(requestWithResults);
+                        orgRequestCollection.Add(createAttachmentRequest);
                     }
                 }
                 // This ordering and filter are the same as in UpdateCrmEntity. In transaction
@@ -277,11 +277,11 @@ namespace Dynamics365Extension
                     {
                         docStream.CopyTo(ms);
                         Entity annotation = CreateEntityAction.CreateAttachmentEntity(doc.DisplayName, doc.DisplayName + doc.Extension, settings.AttachmentAttributes, Convert.ToBase64String(ms.ToArray()), settings.EntityName, settings.EntityId, properties, settings.DebugMode);
-                        var requestWithResults = new CreateRequest
+                        var createAttachmentRequest = new CreateRequest
                         {
                             Target = annotation,
                         };
-                        orgRequestCollection.Add(requestWithResults);
+                        orgRequestCollection.Add(createAttachmentRequest);
                     }
                 }
             }
@@ -330,7 +330,7 @@ namespace Dynamics365Extension
 
                 // Every generated document gets the first piece (index 0) of each '|'-separated
                 // attachment value. Uploaded files below get a piece per position instead.
-                Dictionary<string, string> annotation = GetAttachmentAttributes(settings.AttachmentAttributes, 0);
+                Dictionary<string, string> attachmentAttributes = GetAttachmentAttributes(settings.AttachmentAttributes, 0);
                 // A document counts as "generated" when its ProjectDocumentGuid matches the
                 // DocumentGuid of one of the wizard's document templates. Everything else in
                 // properties.Documents is treated as an uploaded file.
@@ -345,7 +345,7 @@ namespace Dynamics365Extension
                     using (MemoryStream ms = new MemoryStream())
                     {
                         docStream.CopyTo(ms);
-                        CreateEntityAction.AttachDocument(doc.DisplayName, doc.DisplayName + doc.Extension, annotation, Convert.ToBase64String(ms.ToArray()), settings.EntityName, settings.EntityId, crmService, properties, settings.DebugMode);
+                        CreateEntityAction.AttachDocument(doc.DisplayName, doc.DisplayName + doc.Extension, attachmentAttributes, Convert.ToBase64String(ms.ToArray()), settings.EntityName, settings.EntityId, crmService, properties, settings.DebugMode);
                     }
                 }
                 // Files that are not generated documents are ordered by the position of the
