@@ -110,8 +110,6 @@ namespace Dynamics365Extension
                 var entity2Id = "";
                 var entity2RoleId = "";
 
-                var outputList = new List<ActionOutput>();
-
                 foreach (var input in properties.ActionInputs)
                 {
                     if (input.ElementTypeId == _inputId_Entity1Name)

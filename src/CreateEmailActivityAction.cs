@@ -136,7 +136,6 @@ namespace Dynamics365Extension
                 bool includeAttachments = false;
 
 
-                var outputs = new List<ActionOutput>();
                 foreach (ActionInput input in properties.ActionInputs)
                 {
                     //page Connection & Object

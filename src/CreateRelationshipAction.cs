@@ -80,7 +80,6 @@ namespace Dynamics365Extension
                 string childEntityId = "";
                 string relationshipType = "";
 
-                var outputs = new List<ActionOutput>();
                 foreach (ActionInput input in properties.ActionInputs)
                 {
                     if (input.ElementTypeId == this._inputId_ParentEntityType) parentEntityType = input.OutputValue;

@@ -48,7 +48,6 @@ namespace Dynamics365Extension
                     {
                         if (field.Contains(":"))
                         {
-                            var columnName = field.Split(new char[] {':'}, 2)[0];
                             var columnValue = field.Split(new char[] {':'}, 2)[1];
                             var regex = new Regex(@"\{(.*?)\}");
                             var matches = regex.Matches(columnValue);

@@ -80,7 +80,6 @@ namespace Dynamics365Extension
                 string entityAttributes = String.Empty;
                 string annotationAttributes = String.Empty;
                 string attachmentRelationshipName = string.Empty;
-                List<ActionOutput> actionOutputs = new List<ActionOutput>();
 
                 foreach (var actionInput in properties.ActionInputs)
                 {
